@@ -4,7 +4,7 @@ namespace QuaviZo.Core;
 
 public static class ScreenLanguage
 {
-    public static IReadOnlyList<(string Code, string Culture)> Supported { get; } =
+    public static IReadOnlyList<(string Code, string Name)> Supported { get; } =
     [
         ("en", "English"),
         ("fi", "Suomi"),

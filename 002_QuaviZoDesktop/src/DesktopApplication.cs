@@ -24,7 +24,7 @@ internal sealed partial class DesktopApplication : System.Windows.Application
     private readonly StaffEventQueue staffEvents;
     private readonly LocalLog log;
     private readonly DateTimeOffset startedAt = GetProcessStart();
-    private MonitorBounds[] monitors = [];
+    private NoticeMonitor[] monitors = [];
     private DisplayInfo? display;
     private StaffHotkey? hotkey;
     private TrayIcon? tray;
@@ -173,7 +173,7 @@ internal sealed partial class DesktopApplication : System.Windows.Application
 
     private void RefreshMonitors(bool rebuild = false)
     {
-        MonitorBounds[] current = WindowsNative.GetMonitors();
+        NoticeMonitor[] current = WindowsNative.GetMonitors();
         // An empty monitor list is ignored so a transient zero-monitor read never tears down the
         // lock windows; an unchanged list also skips the rebuild.
         if (current.Length == 0 || monitors.SequenceEqual(current)) return;
@@ -185,8 +185,8 @@ internal sealed partial class DesktopApplication : System.Windows.Application
         windows.Clear();
         // In lock-test mode every monitor gets its own covering window; otherwise only the first
         // monitor gets one.
-        IEnumerable<MonitorBounds> expected = options.LockTest ? monitors : monitors.Take(1);
-        foreach (MonitorBounds bounds in expected)
+        IEnumerable<NoticeMonitor> expected = options.LockTest ? monitors : monitors.Take(1);
+        foreach (NoticeMonitor bounds in expected)
         {
             var window = new LockWindow(options, screenLanguage, Quit, ReportFailure);
             windows.Add(window);
@@ -320,7 +320,7 @@ internal sealed partial class DesktopApplication : System.Windows.Application
             {
                 // Closing the warning records the booking end it belonged to; a later extension
                 // changes UnlockedUntil and lets the warning show again.
-                dismissedWarningUntil = decision.UnlockedUntil;
+                dismissedWarningUntil = controller.Evaluate().UnlockedUntil;
                 warning = null;
             };
         }
