@@ -38,25 +38,7 @@ public sealed class AccessController(TimeProvider clock)
 
     public LockDecision Evaluate()
     {
-        lock (gate)
-        {
-            var now = Now();
-            if (manuallyLocked) return new LockDecision(true, "manual", null, null);
-            if (overrideUntil > now) return new LockDecision(false, "override", overrideUntil, overrideUntil - now);
-            if (state is null) return new LockDecision(true, "no-state", null, null);
-            if (now >= state.CacheValidUntil) return new LockDecision(true, "expired", null, null);
-            // The window that holds now is carried through every window that overlaps or touches
-            // it, so back-to-back bookings are one unlock.
-            DateTimeOffset? until = null;
-            foreach (var window in state.AccessWindows.OrderBy(window => window.StartsAt))
-            {
-                if (until is null ? window.StartsAt <= now && now < window.EndsAt : window.StartsAt <= until)
-                    until = until > window.EndsAt ? until : window.EndsAt;
-            }
-            return until is null
-                ? new LockDecision(true, "no-booking", null, null)
-                : new LockDecision(false, "booking", until, until - now);
-        }
+        lock (gate) return Decide(Now());
     }
 
     /// <summary>
@@ -102,12 +84,30 @@ public sealed class AccessController(TimeProvider clock)
     /// </summary>
     public bool CanInstallUpdate(TimeSpan lead)
     {
-        if (!Evaluate().IsLocked) return false;
         lock (gate)
         {
             var now = Now();
-            return state is null || !state.AccessWindows.Any(window => window.StartsAt < now + lead && window.EndsAt > now);
+            return Decide(now).IsLocked && state?.AccessWindows.Any(window => window.StartsAt < now + lead && window.EndsAt > now) != true;
         }
+    }
+
+    private LockDecision Decide(DateTimeOffset now)
+    {
+        if (manuallyLocked) return new LockDecision(true, "manual", null, null);
+        if (overrideUntil > now) return new LockDecision(false, "override", overrideUntil, overrideUntil - now);
+        if (state is null) return new LockDecision(true, "no-state", null, null);
+        if (now >= state.CacheValidUntil) return new LockDecision(true, "expired", null, null);
+        // The window that holds now is carried through every window that overlaps or touches it,
+        // so back-to-back bookings are one unlock.
+        DateTimeOffset? until = null;
+        foreach (var window in state.AccessWindows.OrderBy(window => window.StartsAt))
+        {
+            if (until is null ? window.StartsAt <= now && now < window.EndsAt : window.StartsAt <= until)
+                until = until > window.EndsAt ? until : window.EndsAt;
+        }
+        return until is null
+            ? new LockDecision(true, "no-booking", null, null)
+            : new LockDecision(false, "booking", until, until - now);
     }
 
     private void Adopt(DeviceState value, DateTimeOffset receivedAt)
