@@ -38,7 +38,7 @@ public class ClientOptionsTests
     [Fact]
     public void DevelopmentAcceptsTheScheduleBoundsAndLoopbackHttp()
     {
-        var options = ClientOptions.Parse(["--poll-seconds", "60", "--update-check-seconds", "1", "--update-idle-seconds", "0", "--api", "http://127.0.0.1:9/"]);
+        var options = ClientOptions.Parse(["--poll-seconds", "60", "--update-check-seconds", "1", "--update-idle-seconds", "0", "--api", "http://localhost:9/"]);
 
         Assert.Equal((60, 1, 0), (options.PollSeconds, options.UpdateCheckSeconds, options.UpdateIdleSeconds));
     }
