@@ -318,9 +318,11 @@ internal sealed partial class DesktopApplication : System.Windows.Application
             warning = new WarningWindow(false) { Position = noticePosition };
             warning.Closed += (_, _) =>
             {
-                // Closing the warning records the booking end it belonged to; a later extension
-                // changes UnlockedUntil and lets the warning show again.
-                dismissedWarningUntil = controller.Evaluate().UnlockedUntil;
+                // Closing the real warning records the booking end it now belongs to; a later
+                // extension changes UnlockedUntil and lets the warning show again. Closing a
+                // simulation dismisses no booking.
+                if (simulatedWarningEnd <= DateTimeOffset.UtcNow)
+                    dismissedWarningUntil = controller.Evaluate().UnlockedUntil;
                 warning = null;
             };
         }

@@ -235,8 +235,8 @@ internal sealed class LockWindow : Window
                             && (!options.LockTest || IsVisible))
                         {
                             recreateWebView = true;
-                            nextRetry = DateTimeOffset.MinValue;
                             PageFailed("webview-runtime-updated");
+                            nextRetry = DateTimeOffset.MinValue;
                         }
                     }));
                 };
