@@ -78,11 +78,9 @@ public sealed record ClientOptions(
         {
             foreach (var value in new[] { "--api", ApiUrl.AbsoluteUri, "--display-url", DisplayUrl.AbsoluteUri })
                 yield return value;
-            if (UpdateUrl is not null)
-            {
-                yield return "--update-url";
-                yield return UpdateUrl.AbsoluteUri;
-            }
+            // A missing update URL is passed on as a blank one, so the build's URL stays unused.
+            yield return "--update-url";
+            yield return UpdateUrl?.AbsoluteUri ?? "";
         }
     }
 }

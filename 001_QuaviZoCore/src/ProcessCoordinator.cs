@@ -20,15 +20,16 @@ public static class ProcessCoordinator
 
     public static Process? FindProcess(int id, DateTimeOffset startedAt)
     {
+        Process? process = null;
         try
         {
-            var process = Process.GetProcessById(id);
+            process = Process.GetProcessById(id);
             // Matching start time within one second guards against a reused process id belonging
             // to another program.
             if (!process.HasExited && (new DateTimeOffset(process.StartTime.ToUniversalTime()) - startedAt).Duration() < TimeSpan.FromSeconds(1)) return process;
             process.Dispose();
         }
-        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception) { }
+        catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or Win32Exception) { process?.Dispose(); }
         return null;
     }
 
