@@ -242,8 +242,8 @@ internal sealed partial class DesktopApplication : System.Windows.Application
             lastHealthWrite = now;
             RefreshMonitors();
             store.Write<DesktopHealth>("desktop-health.json", new(Environment.ProcessId, startedAt, now, Debugger.IsAttached, decision.IsLocked, decision.Reason, decision.UnlockedUntil, connection, monitors.Length, BuildInfo.Version, updater?.Status ?? "disabled", updater?.AvailableVersion));
-            string? elapsed = decision.Remaining?.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
-            tray?.Update($"{BuildConfiguration.Current.ApplicationName}: {(decision.IsLocked ? UiText.Get("Locked") : UiText.Get("Unlocked"))} {elapsed}");
+            string? remaining = decision.Remaining?.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
+            tray?.Update($"{BuildConfiguration.Current.ApplicationName}: {(decision.IsLocked ? UiText.Get("Locked") : UiText.Get("Unlocked"))} {remaining}");
             CheckWatchdog(now);
         }
         if (now >= nextPageRetry)
@@ -326,7 +326,7 @@ internal sealed partial class DesktopApplication : System.Windows.Application
                 warning = null;
             };
         }
-        warning.Update(simulated ?? (TimeSpan?)decision.Remaining,
+        warning.Update(simulated ?? decision.Remaining,
             display?.BookingUrl, screenLanguage);
         if (!warning.IsVisible) warning.Show();
     }
@@ -522,7 +522,7 @@ internal sealed partial class DesktopApplication : System.Windows.Application
             return;
         }
         if (staff is not null) { staff.Activate(); return; }
-        staff = new StaffWindow(VerifyCode, action => PerformStaffAction(action), autostart?.Enabled);
+        staff = new StaffWindow(VerifyCode, PerformStaffAction, autostart?.Enabled);
         staff.Closed += (_, _) => staff = null;
         staff.Show();
         staff.Activate();

@@ -7,7 +7,6 @@ namespace QuaviZo.Desktop;
 /// <summary>Secure machine identity and the locally cached staff PIN.</summary>
 internal sealed class DeviceIdentity(StateStore store)
 {
-    private StateStore Store = store;
     private const string CredentialsFile = "credentials.dat";
     private const string StaffAccessFile = "staff-access.dat";
     private const string LegacyCredentialsFile = "credentials.json";
@@ -18,7 +17,7 @@ internal sealed class DeviceIdentity(StateStore store)
     /// </summary>
     private T? Read<T>(string name) where T : class
     {
-        var path = Path.Combine(Store.DirectoryPath, name);
+        var path = Path.Combine(store.DirectoryPath, name);
         try
         {
             // Only the current Windows account can decrypt; another account on the same machine cannot.
@@ -34,8 +33,8 @@ internal sealed class DeviceIdentity(StateStore store)
 
     private void Write<T>(string name, T value)
     {
-        Directory.CreateDirectory(Store.DirectoryPath);
-        var path = Path.Combine(Store.DirectoryPath, name);
+        Directory.CreateDirectory(store.DirectoryPath);
+        var path = Path.Combine(store.DirectoryPath, name);
         // A unique temporary name keeps two concurrent writes from sharing one temporary file.
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
@@ -60,13 +59,13 @@ internal sealed class DeviceIdentity(StateStore store)
             return token;
 
         // A token saved in the older unencrypted file is moved into the encrypted one.
-        var legacy = Store.Read<DeviceCredentials>(LegacyCredentialsFile)?.Token;
+        var legacy = store.Read<DeviceCredentials>(LegacyCredentialsFile)?.Token;
         if (string.IsNullOrWhiteSpace(legacy))
             return null;
         // The encrypted copy is written before the plain file is deleted, so a failed write leaves
         // the token where it was.
         SaveToken(legacy);
-        Store.Delete(LegacyCredentialsFile);
+        store.Delete(LegacyCredentialsFile);
         return legacy;
     }
 
@@ -78,7 +77,7 @@ internal sealed class DeviceIdentity(StateStore store)
     {
         if (pin is null)
         {
-            Store.Delete(StaffAccessFile);
+            store.Delete(StaffAccessFile);
             return;
         }
         // An unchanged PIN is not rewritten, which avoids a disk write and a new encryption on
